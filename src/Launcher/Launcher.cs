@@ -126,7 +126,7 @@ internal static class Launcher
     /// <summary>Is the interpreter (this install's pythonw.exe) running?</summary>
     private static bool Running(string root)
     {
-        string path = Path.Combine(Path.GetFullPath(root), "python") + "\\";
+        string path = Path.Combine(Path.GetFullPath(root), "python") + Path.DirectorySeparatorChar;
         foreach (var name in new[] { "pythonw", "python" })
             foreach (var process in Process.GetProcessesByName(name))
             {
@@ -257,7 +257,7 @@ internal static class Launcher
             }
             foreach (var name in Lines(Path.Combine(dir, "remove.txt")))
             {
-                string path = Path.Combine(root, name.Replace('/', '\\'));
+                string path = Path.Combine(root, name.Replace('/', Path.DirectorySeparatorChar));
                 if (Inside(root, path)) TryDelete(path);
             }
             string parked = Path.Combine(root, "update.old");
@@ -279,7 +279,7 @@ internal static class Launcher
 
     private static bool Inside(string root, string path)
     {
-        string full = Path.GetFullPath(path), rootFull = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+        string full = Path.GetFullPath(path), rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         return full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase);
     }
 
