@@ -14,6 +14,7 @@ public class LauncherTests : IDisposable
     // Kept in a folder of its own, so that a name pointing outside the install stays ours.
     private readonly string top = Directory.CreateTempSubdirectory("digame-").FullName;
     private readonly string dir, temp;
+    private string blocks = "unlimited";   // the largest file the launcher may write, as on a full disk
 
     public LauncherTests()
     {
@@ -98,6 +99,15 @@ public class LauncherTests : IDisposable
         Stage("app/interpreter.py/readme.txt", "under a name that is a file in the install");
         Assert.Equal(0, Run("--console"));
         Assert.Contains("INFO launcher: update not installed yet: ", Log());
+        Assert.True(File.Exists(At("update/ready")));
+
+        // The disk fills up while the new launcher is copied in: ours goes back.
+        byte[] launcher = File.ReadAllBytes(At("Digame.exe"));
+        Directory.Delete(At("update/staged"), true);
+        Stage("Digame.exe", new string('x', 2000000));
+        blocks = "1000";
+        Assert.Equal(0, Run("--console"));
+        Assert.Equal(launcher, File.ReadAllBytes(At("Digame.exe")));
         Assert.True(File.Exists(At("update/ready")));
     }
 
@@ -192,8 +202,9 @@ public class LauncherTests : IDisposable
     /// </summary>
     private int Run(params string[] args)
     {
-        var psi = new ProcessStartInfo("mono") { WorkingDirectory = dir, RedirectStandardOutput = true };
-        psi.ArgumentList.Add("Digame.exe");
+        var psi = new ProcessStartInfo("sh") { WorkingDirectory = dir, RedirectStandardOutput = true };
+        foreach (var a in new[] { "-c", "trap '' XFSZ; ulimit -f " + blocks + "; exec mono \"$@\"", "sh", "Digame.exe" })
+            psi.ArgumentList.Add(a);
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["TMPDIR"] = temp;
         using (var p = Process.Start(psi))

@@ -253,7 +253,17 @@ internal static class Launcher
                     TryDelete(me + ".old");
                     File.Move(me, me + ".old");
                 }
-                File.Copy(file, to, true);
+                try { File.Copy(file, to, true); }
+                catch
+                {
+                    // A copy over us that failed part-way: put ours back, or the next start by our name fails.
+                    if (string.Equals(Path.GetFullPath(to), me, StringComparison.OrdinalIgnoreCase) && File.Exists(me + ".old"))
+                    {
+                        TryDelete(me);
+                        File.Move(me + ".old", me);
+                    }
+                    throw;
+                }
             }
             foreach (var name in Lines(Path.Combine(dir, "remove.txt")))
             {
