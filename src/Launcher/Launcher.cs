@@ -40,8 +40,8 @@ internal static class Launcher
         args = kept.ToArray();
 
         // Housekeeping: our own copies left by the swap.
-        TryDelete(Path.Combine(root, "Digame.exe.old"));
-        TryDelete(Path.Combine(root, "Live Interpreter.exe.old"));
+        TryDelete(Path.Combine(root, Exe + ".old"));
+        TryDelete(Path.Combine(root, OldExe + ".old"));
 
         if (after > 0) WaitFor(root, after);
 
